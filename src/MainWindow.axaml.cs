@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         switch (_folderStatus)
         {
             case GameFolderStatus.Missing:
-            case GameFolderStatus.NotAGame:
+            case GameFolderStatus.NotAGameFolder:
                 SetStatus(Warning, folderNote, "CHOOSE GAME FILES", () =>
                     ShowGameFilesMenu(StatusAction, PlacementMode.TopEdgeAlignedLeft, applyNow: true));
                 break;
@@ -133,10 +133,10 @@ public partial class MainWindow : Window
     private async Task PlayAsync()
     {
         if (_running || _gameExe == null) return;
-        // Relies on the enum order: every status up to and including NotAGame means the game files
+        // Relies on the enum order: every status up to and including NotAGameFolder means the game files
         // are unusable, so the player is asked for them instead of starting. UnknownVersion sorts
         // above it and still starts.
-        if (_folderStatus <= GameFolderStatus.NotAGame)
+        if (_folderStatus <= GameFolderStatus.NotAGameFolder)
         {
             ShowGameFilesMenu(PlayButton, PlacementMode.TopEdgeAlignedLeft, applyNow: true);
             return;

@@ -6,11 +6,11 @@ public enum GameFolderStatus
 {
     /// <summary>Nothing chosen yet, or the path doesn't exist.</summary>
     Missing,
+    NotAGameFolder,
     /// <summary>Looks like the game folder, but not the version the build was made from.</summary>
     UnknownVersion,
     /// <summary>The exact default.xex the recomp build was made from.</summary>
     Verified,
-    NotAGameFolder,
 }
 
 /// <summary>

@@ -36,4 +36,44 @@ public static class GpuList
     /// Bit set in Flags for software adapters.
     /// </summary>
     private const uint DxgiAdapterFlagSoftware = 2;
+
+    /// <summary>
+    /// The hardware adapters in DXGI's order; the index is the one the game's d3d12_adapter takes.
+    /// </summary>
+    public static unsafe List<GpuInfo> Enumerate()
+    {
+        var gpus = new List<GpuInfo>();
+        if (CreateDXGIFactory1(IidFactory1, out var factory) < 0 || factory == 0)
+            return gpus;
+
+        try
+        {
+            var factoryVtbl = *(nint**)factory;
+            var enumAdapters1 = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)factoryVtbl[12];
+            // EnumAdapters1 fails (DXGI_ERROR_NOT_FOUND) past the last adapter.
+            for (uint i = 0; ; i++)
+            {
+                nint adapter;
+                if (enumAdapters1(factory, i, &adapter) < 0)
+                    break;
+
+                var adapterVtbl = *(nint**)adapter;
+                DxgiAdapterDesc1Raw desc;
+                var ok = ((delegate* unmanaged[Stdcall]<nint, DxgiAdapterDesc1Raw*, int>)adapterVtbl[10])(adapter, &desc) >= 0;
+                Release(adapter);
+
+                if (ok && (desc.Flags & DxgiAdapterFlagSoftware) == 0)
+                    gpus.Add(new GpuInfo((int)i, new string(desc.Description), desc.DedicatedVideoMemory));
+            }
+        }
+        finally
+        {
+            Release(factory);
+        }
+        return gpus;
+    }
+
+    // IUnknown::Release, vtable slot 2.
+    private static unsafe void Release(nint unknown) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint>)(*(nint**)unknown)[2])(unknown);
 }
