@@ -33,6 +33,7 @@ public class GameFilesTests
         Assert.True(files.IsDiscImage);
         Assert.Equal(big, files.ReadAllBytes("lanvarengame\\cookedxenon\\FE_MM.XXX"));
         Assert.Equal(Bytes("last"), files.ReadAllBytes("/zz.txt"));
+        Assert.Equal(Bytes("XEX2"), files.ReadAllBytes("DEFAULT.XEX"));
         Assert.Equal(Bytes("other"), files.ReadAllBytes("Splash/Other.bmp"));
         Assert.True(files.DirectoryExists("LANVARENGame/Config"));
         Assert.False(files.FileExists("LANVARENGame/Config"));
