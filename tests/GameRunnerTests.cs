@@ -49,9 +49,9 @@ public class GameRunnerTests
 
         GameRunner.OpenFolder(logs);
         Assert.True(Directory.Exists(logs));
-        for (var waited = 0; !File.Exists(output) && waited < 10000; waited += 50)
+        // The stand-in's first line, once written, ends in a newline.
+        for (var waited = 0; !(File.Exists(output) && File.ReadAllText(output).Contains('\n')) && waited < 10000; waited += 50)
             await Task.Delay(50);
-        await Task.Delay(200);
         Assert.StartsWith($"explorer stand-in: opening {logs}\n", File.ReadAllText(output));
     }
 
