@@ -1,3 +1,4 @@
+using System.Globalization;
 using DradeVan.Core;
 
 namespace DradeVan.Tests;
@@ -56,6 +57,26 @@ public class GameConfigTests
         config.Fullscreen = true;
         config.Save();
         Assert.Equal("# fullscreen = true\n#audio_mute = true\nd3d12_adapter = 2\nfullscreen = true\n", Read(Path.GetDirectoryName(config.Path)!));
+    }
+
+    [Fact]
+    public void AutomaticAdapterIsWrittenWithAPlainMinusInAnyCulture()
+    {
+        var folder = Write("d3d12_adapter = 1\n");
+        var config = GameConfig.Load(folder);
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            // Swedish formats negative numbers with U+2212, which TOML does not read as a number.
+            CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+            config.GpuAdapter = -1;
+            config.Save();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal("d3d12_adapter = -1\n", Read(folder));
     }
 
     [Fact]

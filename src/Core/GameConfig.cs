@@ -62,7 +62,7 @@ public sealed class GameConfig
     public int GpuAdapter
     {
         get => GetInt("d3d12_adapter", -1);
-        set => Set("d3d12_adapter", value.ToString());
+        set => Set("d3d12_adapter", value.ToString(CultureInfo.InvariantCulture));
     }
 
     public bool Fullscreen
