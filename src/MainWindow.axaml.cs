@@ -207,8 +207,8 @@ public partial class MainWindow : Window
 
         // Without a native handle the window stays as it is.
         if (TryGetPlatformHandle()?.Handle is not { } h || h == IntPtr.Zero) return;
-        // 4 is SW_SHOWNOACTIVATE: shown without stealing focus from whatever the user switched to.
-        Win32.ShowWindow(h, 4);   // SW_SHOWNOACTIVATE
+        // Shown without stealing focus from whatever the user switched to.
+        Win32.ShowWindow(h, Win32.SwShowNoActivate);
         Win32.Flash(h);
     }
 
