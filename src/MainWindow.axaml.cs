@@ -239,8 +239,7 @@ public partial class MainWindow : Window
     /// <summary>Ask for the folder where default.xex is installed.</summary>
     private async Task<bool> ChooseFolderAsync(bool applyNow)
     {
-        var providers = StorageProvider;
-        var picked = await providers.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var picked = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Choose the LANVAREN iMPACT! folder (the one with default.xex)",
             AllowMultiple = false,
@@ -255,8 +254,7 @@ public partial class MainWindow : Window
     /// <summary>Ask for the game's .iso.</summary>
     private async Task<bool> ChooseDiscImageAsync(bool applyNow)
     {
-        var providers = StorageProvider;
-        var picked = await providers.OpenFilePickerAsync(new FilePickerOpenOptions
+        var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose the LANVAREN iMPACT! disc image",
             AllowMultiple = false,
