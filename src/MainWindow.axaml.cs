@@ -446,9 +446,8 @@ public partial class MainWindow : Window
 
         try
         {
-            var png = GameInstall.ReadKeyArt(folder);
-            // Item1 holds the PNG bytes.
-            KeyArtImage.Source = png == null ? null : new Bitmap(new MemoryStream(png.Value.Item1));
+            var art = GameInstall.ReadKeyArt(folder);
+            KeyArtImage.Source = art == null ? null : new Bitmap(new MemoryStream(art.Value.Data));
         }
         catch (Exception)
         {

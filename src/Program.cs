@@ -44,7 +44,7 @@ internal static class Program
         report.AppendLine($"game exe    : {exe ?? "(not found)"}");
         var art = GameInstall.ReadKeyArt(folder);
         report.AppendLine($"source      : {(GameInstall.IsDiscImage(folder) ? "disc image" : Directory.Exists(folder) ? "folder" : "(not found)")}");
-        report.AppendLine($"key art     : {(art is { } a ? $"{a.Item2} ({a.Item1.Length} bytes)" : "(none)")}");
+        report.AppendLine($"key art     : {(art is { } a ? $"{a.Name} ({a.Data.Length} bytes)" : "(none)")}");
 
         var watch = System.Diagnostics.Stopwatch.StartNew();
         var logo = TitleLogo.CachedPng(folder);
