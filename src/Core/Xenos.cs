@@ -44,7 +44,7 @@ internal static class Xenos
         var hbAligned = Align(hb, 32);
         // The output is packed tightly at wb x hb. The 32-block padding exists only in the tiled
         // source.
-        var out_ = new byte[wb * hb * pitch];
+        var linear = new byte[wb * hb * pitch];
         // Walks the padded surface but never past the bytes actually supplied. Blocks that land in
         // padding are dropped at the next check.
         var blocks = Math.Min(wbAligned * hbAligned, tiled.Length / pitch);
@@ -52,9 +52,9 @@ internal static class Xenos
         {
             var (x, y) = TiledXy(t, wb, pitch);
             if (x >= wb || y >= hb) continue;
-            Buffer.BlockCopy(tiled, t * pitch, out_, (y * wb + x) * pitch, pitch);
+            Buffer.BlockCopy(tiled, t * pitch, linear, (y * wb + x) * pitch, pitch);
         }
-        return out_;
+        return linear;
     }
 
     /// <summary>
